@@ -11,7 +11,7 @@ using System.Windows.Forms;
 static class Launcher
 {
     const string Name = "Dinosaur Racing X-Treme"; // keep in step with the game's package.title
-    const string Site = "https://updates.example";
+    static readonly string Site = Environment.GetEnvironmentVariable("DRX_UPDATE_SITE") ?? "https://updates.example";
 
     [STAThread]
     static int Main(string[] args)
