@@ -59,10 +59,7 @@ static class UpdateServer
             {
                 using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
                     foreach (string file in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
-                    {
-                        ZipArchiveEntry e = archive.CreateEntry(channel + "/" + file.Substring(dir.Length + 1).Replace('\\', '/'));
-                        using (Stream s = e.Open()) using (FileStream f = File.OpenRead(file)) f.CopyTo(s);
-                    }
+                        archive.CreateEntryFromFile(file, channel + "/" + file.Substring(dir.Length + 1).Replace('\\', '/'));
                 body = zip.ToArray();
             }
             c.Response.ContentType = "application/zip";
