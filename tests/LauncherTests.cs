@@ -154,14 +154,21 @@ public class LauncherTests : IDisposable
     public void NoQuestionWithoutANewerBuildOrAServer()
     {
         Serve("demo", 2);
-        foreach (string cfg in new[] { null, "build=1\n", "channel=demo\nbuild=one\n", "channel=demo\nbuild=2\n", "channel=demo\nbuild=1\n" })
+        Action startsAsItIs = delegate
         {
-            if (cfg != null) Cfg(cfg);
-            if (cfg == "channel=demo\nbuild=1\n") server.Kill();
             Assert.Equal(0, Exit(Launch()));
             Started();
             File.Delete(At("Saves", "game-started.txt"));
+        };
+        startsAsItIs();
+        foreach (string cfg in new[] { "build=1\n", "channel=demo\nbuild=one\n", "channel=demo\nbuild=2\n" })
+        {
+            Cfg(cfg);
+            startsAsItIs();
         }
+        server.Kill();
+        Cfg("channel=demo\nbuild=1\n");
+        startsAsItIs();
     }
 
     [Fact]
