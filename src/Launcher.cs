@@ -262,7 +262,7 @@ static class Launcher
                 else if (e.Error != null) Error = e.Error.Message;
                 Close();
             };
-            FormClosing += delegate { if (web.IsBusy) web.CancelAsync(); };
+            FormClosing += delegate { if (web.IsBusy) { Error = "Cancelled."; web.CancelAsync(); } };
             Shown += delegate { web.DownloadFileAsync(new Uri(url), file); };
         }
     }
