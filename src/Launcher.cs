@@ -168,8 +168,7 @@ static class Launcher
                     File.Move(self, self + ".old");
                     File.Copy(file, self);
                 }
-                else if (!file.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || File.Exists(dest))
-                // Unknown exes never land.
+                else if (!file.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || File.Exists(dest)) // Unknown exes never land.
                 {
                     File.Copy(file, dest, true);
                 }
